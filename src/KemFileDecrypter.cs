@@ -353,7 +353,7 @@ namespace Mideno.LanlaVia.WeltaVik
           //Fix for excel kem file generation tool. It generates a string with "," instead of ".".
           string validString = versionString.Replace(",", ".");
           int indexOfSeperator = validString.IndexOf(".");
-          indexOfSeperator = indexOfSeperator == -1 ? 1 : indexOfSeperator;
+          indexOfSeperator = indexOfSeperator == -1 ? validString.Length : indexOfSeperator;
           kemVersion = Convert.ToInt32(versionString.Substring(0, indexOfSeperator));
         }
         Log(String.Format("Kem file version: {0}", versionString));

@@ -132,6 +132,7 @@ namespace Mideno.LanlaVia.WeltaVik.Tests
 
     [Theory]
     [InlineData(" schemaVersion=\"2,1\"", 2)]
+    [InlineData(" schemaVersion=\"12\"", 12)]
     [InlineData("", 1)]
     public void KemFileVersion_TakesMajorNumberOrOne(string attribute, int version)
     {
