@@ -1,9 +1,3 @@
-using System.Security.Cryptography;
-using System.Xml.Schema;
-using System.IO.Compression;
-using Mideno.LanlaVia.WeltaVik;
-using Mideno.LanlaVia.WeltaVik.Zip;
-
 namespace Mideno.LanlaVia.WeltaVik
 {
   public class KemDevice

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Xml.Schema;
 using System.Text;
 using System.IO;
-using System.IO.Compression;
 using System.Globalization;
 using System.Collections.Generic;
 using Mideno.LanlaVia.WeltaVik.Zip;

@@ -30,7 +30,7 @@ namespace Mideno.LanlaVia.WeltaVik.Zip
       }
       else
       {
-       DirectoryInfo di = Directory.CreateDirectory(extractFolder);      
+       Directory.CreateDirectory(extractFolder);      
       }
 
       //Extract file to extraction folder
