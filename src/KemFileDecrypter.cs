@@ -220,7 +220,7 @@ namespace Mideno.LanlaVia.WeltaVik
         throw new KemException(KemException.ErrorTypes.InvalidKey, "Key size is wrong. The key can not be larger than 0x10");
       }
 
-      byte[] temp;
+      byte[] decryptedData;
       try
       {
         using (RijndaelManaged rijAlg = new RijndaelManaged())
@@ -246,7 +246,7 @@ namespace Mideno.LanlaVia.WeltaVik
           ICryptoTransform decryptor = rijAlg.CreateDecryptor();
 
           //Do decryption
-          temp = decryptor.TransformFinalBlock(textToDecrypt, 0, textToDecrypt.Length);
+          decryptedData = decryptor.TransformFinalBlock(textToDecrypt, 0, textToDecrypt.Length);
         }
       }
       catch (Exception ex)
@@ -256,7 +256,7 @@ namespace Mideno.LanlaVia.WeltaVik
       }
 
       Log("Decrypted data successfully");
-      return temp;
+      return decryptedData;
     }
 
     private void LoadXMLDocument(string decryptedXMLAsString, XmlDocument xmlDocument)
@@ -498,7 +498,7 @@ namespace Mideno.LanlaVia.WeltaVik
 
     private Dictionary<FileTypes, FileInfo[]> GetFileInfos(string tempExtractFolder, out DirectoryInfo dirInfo)
     {
-      Dictionary<FileTypes, FileInfo[]> dir = new Dictionary<FileTypes, FileInfo[]>();
+      Dictionary<FileTypes, FileInfo[]> fileInfos = new Dictionary<FileTypes, FileInfo[]>();
       //Getting xsd & kem files
       Log("Retrieving file names.");
       FileInfo[] xsd;
@@ -535,9 +535,9 @@ namespace Mideno.LanlaVia.WeltaVik
 
       Log("Retrived fileinformation for " + xsd.Length + " .xsd files.");
       Log("Retrived fileinformation for " + kems.Length + " .kem files.");
-      dir.Add(FileTypes.Xsd, xsd);
-      dir.Add(FileTypes.Kem, kems);
-      return dir;
+      fileInfos.Add(FileTypes.Xsd, xsd);
+      fileInfos.Add(FileTypes.Kem, kems);
+      return fileInfos;
     }
     #endregion File functions
 
